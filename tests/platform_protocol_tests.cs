@@ -8,14 +8,19 @@ namespace DW_Location
         // Address 0x0102, CMD_READ_NODE_INFO, serial number 5, ack 1, payload A0 0B, CRC 0x832A.
         static readonly byte[] frame = { 0x5A, 0x01, 0x02, 0x07, 0x05, 0x01, 0x02, 0xA0, 0x0B, 0x83, 0x2A, 0xCA };
 
-        static void assert_holds_frame(platform_protocol packet)
+        // Feeds a fresh receiver one byte at a time: only the last byte completes a frame, and it is
+        // the frame above.
+        static void assert_decodes_on_last_byte(IList<byte> received)
         {
-            Assert.Equal(0x0102, packet.address);
-            Assert.Equal((byte)platform_protocol.packet_cmd.CMD_READ_NODE_INFO, packet.cmd);
-            Assert.Equal(5, packet.serial_number);
-            Assert.Equal(1, packet.ack);
-            Assert.Equal(2, packet.data_size);
-            Assert.Equal(new byte[] { 0xA0, 0x0B }, packet.data);
+            platform_protocol receiver = new platform_protocol();
+            for(int i = 0; i < received.Count; i++)
+                Assert.Equal(i == received.Count - 1, receiver.to_packet(received[i]));
+            Assert.Equal(0x0102, receiver.address);
+            Assert.Equal((byte)platform_protocol.packet_cmd.CMD_READ_NODE_INFO, receiver.cmd);
+            Assert.Equal(5, receiver.serial_number);
+            Assert.Equal(1, receiver.ack);
+            Assert.Equal(2, receiver.data_size);
+            Assert.Equal(new byte[] { 0xA0, 0x0B }, receiver.data);
         }
 
         [Fact]
@@ -38,10 +43,7 @@ namespace DW_Location
         [Fact]
         public void to_packet_decodes_a_frame_on_its_last_byte()
         {
-            platform_protocol receiver = new platform_protocol();
-            for(int i = 0; i < frame.Length; i++)
-                Assert.Equal(i == frame.Length - 1, receiver.to_packet(frame[i]));
-            assert_holds_frame(receiver);
+            assert_decodes_on_last_byte(frame);
         }
 
         [Theory]
@@ -55,11 +57,7 @@ namespace DW_Location
             List<byte> received = new List<byte> { 0x00, 0xCA, 0xFF };
             received.AddRange(bad);
             received.AddRange(frame);
-
-            platform_protocol receiver = new platform_protocol();
-            for(int i = 0; i < received.Count; i++)
-                Assert.Equal(i == received.Count - 1, receiver.to_packet(received[i]));
-            assert_holds_frame(receiver);
+            assert_decodes_on_last_byte(received);
         }
 
         [Fact]
